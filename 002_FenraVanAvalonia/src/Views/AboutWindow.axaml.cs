@@ -1,0 +1,26 @@
+/*
+ * Builds the about dialog from its markup, fills the icon from an embedded resource, and closes
+ * when Close is clicked.
+ */
+namespace FenraVan.Avalonia.Views;
+
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Media.Imaging;
+using Avalonia.Interactivity;
+
+public partial class AboutWindow : Window
+{
+    public AboutWindow()
+    {
+        InitializeComponent();
+
+        var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FenraVan.Avalonia.Assets.icon.png");
+        // A null stream means the resource name matched nothing; the icon then stays blank instead
+        // of failing.
+        if (iconStream != null)
+            AppIconImage.Source = new Bitmap(iconStream);
+    }
+
+    private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
+}
