@@ -234,6 +234,7 @@ public class NetworkService : IDisposable
             try
             {
                 var message = await client.Handler.ReceiveAsync(cancellationToken);
+                if (message == null) break;
                 
                 if (message is NetworkMessage.SlideCommand cmd && SlideCommandReceived != null)
                 {

@@ -2,12 +2,12 @@
  * Builds the about dialog from its markup, fills the icon from an embedded resource, and closes
  * when Close is clicked.
  */
-namespace FenraVan.Avalonia.Views;
-
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Interactivity;
+
+namespace FenraVan.Avalonia.Views;
 
 public partial class AboutWindow : Window
 {

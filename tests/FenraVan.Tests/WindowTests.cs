@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Avalonia;
+using FenraVan.Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using FenraVan.Avalonia.Services;
+using FenraVan.Avalonia.ViewModels;
+using FenraVan.Avalonia.Views;
+using Xunit;
+
+namespace FenraVan.Tests;
+
+/// <summary>
+/// The app's start and its windows on Avalonia's headless platform
+/// </summary>
+public class WindowTests
+{
+    [AvaloniaFact]
+    public async Task StartRunsTheServiceBehindATrayIconWithTheWindowHidden()
+    {
+        var app = new App { ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime() };
+        app.Initialize();
+        app.OnFrameworkInitializationCompleted();
+        var service = (HelperService)Field(app, "_service")!;
+        try
+        {
+            var ping = await TestSupport.SendAsync(System.Net.Http.HttpMethod.Get, "ping");
+            Assert.Equal("ok", ping.GetProperty("status").GetString());
+            Assert.False(((MainWindow)Field(app, "_mainWindow")!).IsVisible);
+            Assert.Equal("QuanoDor Helper", Assert.Single(TrayIcon.GetIcons(app)!).ToolTipText);
+        }
+        finally
+        {
+            service.Stop();
+            service.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task MainWindowShowsTheServiceAndOpensOneAboutWindow()
+    {
+        using var service = new HelperService();
+        await service.StartAsync();
+        var window = new MainWindow { DataContext = new MainWindowViewModel(service) };
+        window.Show();
+        Assert.Contains("Not installed", Texts(window));
+        Assert.Contains("Never", Texts(window));
+
+        await TestSupport.PostAsync("vba-notes-update", """{"slideNumber":1,"totalSlides":3,"role":"Presenter"}""");
+        service.Stop();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Presenter", Texts(window));
+        Assert.DoesNotContain("Never", Texts(window));
+
+        var about = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "About");
+        about.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var aboutWindow = (AboutWindow)Field(window, "_aboutWindow")!;
+        Assert.True(aboutWindow.IsVisible);
+        Assert.Contains(Texts(aboutWindow), text => text.StartsWith("Version") && text.EndsWith(new AboutViewModel().Version));
+        about.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Same(aboutWindow, Field(window, "_aboutWindow"));
+    }
+
+    private static object? Field(object owner, string name) =>
+        owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
+
+    private static string[] Texts(Window window) =>
+        window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Inlines?.Text ?? t.Text ?? "").ToArray();
+}
