@@ -128,9 +128,10 @@ public class RelayTests : IAsyncLifetime
             await quiet.ConnectAsync(IPAddress.Loopback, port);
         await Task.Delay(500);
 
+        // A receive loop that spins takes a whole core: two seconds of CPU in two seconds
         var cpu = Process.GetCurrentProcess().TotalProcessorTime;
-        await Task.Delay(1000);
-        Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500), "the helper spins after a client left");
+        await Task.Delay(2000);
+        Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromSeconds(1), "the helper spins after a client left");
         Assert.Equal("ok", (await TestSupport.SendAsync(HttpMethod.Get, "ping")).GetProperty("status").GetString());
     }
 
