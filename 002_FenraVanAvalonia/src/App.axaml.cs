@@ -123,7 +123,7 @@ public class App : Application
     /// Places the window 10 units in from the right and from the top (macOS) or bottom (elsewhere)
     /// of the primary screen's working area. For example, a working area with Right 1920 and Bottom
     /// 1040 and a 400x300 window give x = 1920 - 400 - 10 = 1510 and y = 1040 - 300 - 10 = 730 on
-    /// Windows or Linux.
+    /// Windows or Linux. At a scaling of 2 the same window is 800x600 pixels.
     /// </summary>
     private void PositionWindowNearTray(Window window)
     {
@@ -132,8 +132,9 @@ public class App : Application
         if (screen == null) return;
 
         var workArea = screen.WorkingArea;
-        var windowWidth = window.Width;
-        var windowHeight = window.Height;
+        // The working area is in pixels and the window's size in device-independent units
+        var windowWidth = window.Width * screen.Scaling;
+        var windowHeight = window.Height * screen.Scaling;
 
         double x, y;
 

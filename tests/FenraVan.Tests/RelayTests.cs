@@ -77,6 +77,32 @@ public class RelayTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnIPadThatJoinsWhileASlideIsSentGetsTheNextSlide()
+    {
+        var port = await DiscoverPortAsync();
+        using var first = await ConnectAsync(port);
+
+        // A slide too large for the socket buffers holds its broadcast until the first iPad reads
+        var image = Path.GetTempFileName();
+        File.WriteAllBytes(image, new byte[6_000_000]);
+        var slow = TestSupport.PostAsync("vba-notes-update",
+            $$"""{"slideNumber":1,"totalSlides":2,"role":"Presenter","currentSlideImagePath":"{{image}}"}""");
+        await Task.Delay(500);
+        Assert.False(slow.IsCompleted);
+
+        // The show stops and a second iPad joins while that slide is still being sent
+        await TestSupport.PostAsync("vba-state-update", """{"isActive":false,"role":"Presenter"}""");
+        using var second = await ConnectAsync(port);
+        await Task.Delay(500);
+        Assert.Equal(1, (await ReceiveStateAsync(first)).CurrentSlide);
+        Assert.Equal(0, (await ReceiveStateAsync(first)).CurrentSlide);
+        await slow;
+
+        await TestSupport.PostAsync("vba-notes-update", """{"slideNumber":2,"totalSlides":2,"role":"Presenter"}""");
+        Assert.Equal(2, (await ReceiveStateAsync(second)).CurrentSlide);
+    }
+
+    [Fact]
     public async Task VbaAuthServesTheThreeModulesXoredWithTheKey()
     {
         var answer = await TestSupport.PostAsync("vba-auth", "{}");

@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FenraVan.Avalonia.Services;
@@ -34,7 +35,17 @@ public class WindowTests
             var ping = await TestSupport.SendAsync(System.Net.Http.HttpMethod.Get, "ping");
             Assert.Equal("ok", ping.GetProperty("status").GetString());
             Assert.False(((MainWindow)Field(app, "_mainWindow")!).IsVisible);
-            Assert.Equal("QuanoDor Helper", Assert.Single(TrayIcon.GetIcons(app)!).ToolTipText);
+            var tray = Assert.Single(TrayIcon.GetIcons(app)!);
+            Assert.Equal("QuanoDor Helper", tray.ToolTipText);
+
+            // Open on a screen scaled by 2 puts the whole 640x800-pixel window in the bottom-right corner
+            var window = (MainWindow)Field(app, "_mainWindow")!;
+            var screen = window.Screens.Primary!;
+            typeof(Screen).GetProperty(nameof(Screen.Scaling))!.SetValue(screen, 2.0);
+            ((INativeMenuItemExporterEventsImplBridge)tray.Menu!.Items[0]).RaiseClicked();
+            typeof(Screen).GetProperty(nameof(Screen.Scaling))!.SetValue(screen, 1.0);
+            Assert.True(window.IsVisible);
+            Assert.Equal(new PixelPoint(screen.WorkingArea.Right - 650, screen.WorkingArea.Bottom - 810), window.Position);
         }
         finally
         {

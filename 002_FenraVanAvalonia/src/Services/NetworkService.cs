@@ -156,8 +156,8 @@ public class NetworkService : IDisposable
 
         lock (_clientsLock)
         {
-            _clients.Clear();
-            _clients.AddRange(activeClients);
+            // Only the clients that failed go: one that connected during the sends stays
+            _clients.RemoveAll(c => clients.Contains(c) && !activeClients.Contains(c));
             ConnectedClients = _clients.Count;
         }
 
@@ -252,6 +252,15 @@ public class NetworkService : IDisposable
                 break;
             }
         }
+
+        // The client left or failed: close it and drop it from the list
+        client.Dispose();
+        lock (_clientsLock)
+        {
+            _clients.Remove(client);
+            ConnectedClients = _clients.Count;
+        }
+        ClientCountChanged?.Invoke(ConnectedClients);
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public partial class AboutWindow : Window
     {
         InitializeComponent();
 
-        var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FenraVan.Avalonia.Assets.icon.png");
+        using var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FenraVan.Avalonia.Assets.icon.png");
         // A null stream means the resource name matched nothing; the icon then stays blank instead
         // of failing.
         if (iconStream != null)
