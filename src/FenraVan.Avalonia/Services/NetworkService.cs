@@ -172,17 +172,22 @@ public class NetworkService : IDisposable
         _mdns = new MulticastService();
         _mdns.Start();
 
-        _serviceProfile = new ServiceProfile(computerName, "_quanodor._tcp.".TrimEnd('.'), (ushort)port);
+        _serviceProfile = new ServiceProfile(computerName, BonjourService.ServiceType.TrimEnd('.'), (ushort)port);
         _serviceProfile.Resources.Add(new TXTRecord
         {
             Name = _serviceProfile.FullyQualifiedName,
-            Strings = new List<string> { "version=1.0", $"computerName={computerName}", "hasPowerPoint=true" }
+            Strings = new List<string>
+            {
+                $"{BonjourService.TXTRecordKey.Version}={BonjourService.ProtocolVersion}",
+                $"{BonjourService.TXTRecordKey.ComputerName}={computerName}",
+                $"{BonjourService.TXTRecordKey.HasPowerPoint}=true"
+            }
         });
 
         var sd = new ServiceDiscovery(_mdns);
         sd.Advertise(_serviceProfile);
 
-        Console.WriteLine($"DEBUG: Publishing mDNS - type: '{"_quanodor._tcp."}' port: {port}");
+        Console.WriteLine($"DEBUG: Publishing mDNS - type: '{BonjourService.ServiceType}' port: {port}");
     }
 
     private async Task AcceptClientsAsync(CancellationToken cancellationToken)
