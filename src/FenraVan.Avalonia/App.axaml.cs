@@ -9,6 +9,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -58,7 +59,7 @@ public class App : Application
             {
                 // The macOS window icon comes from the embedded icon.png; if that resource is
                 // absent, the windows keep their default icon.
-                var iconStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("FenraVan.Avalonia.Assets.icon.png");
+                var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FenraVan.Avalonia.Assets.icon.png");
                 if (iconStream != null)
                 {
                     var icon = new WindowIcon(iconStream);
@@ -175,7 +176,7 @@ public class App : Application
     private Stream GetIconStream()
     {
         // Try embedded tray icon first
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+        var assembly = Assembly.GetExecutingAssembly();
         var stream = assembly.GetManifestResourceStream("FenraVan.Avalonia.Assets.tray.png");
         if (stream != null) return stream;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
 using Avalonia;
@@ -32,7 +33,7 @@ public class WindowTests
         var service = (HelperService)Field(app, "_service")!;
         try
         {
-            var ping = await TestSupport.SendAsync(System.Net.Http.HttpMethod.Get, "ping");
+            var ping = await TestSupport.SendAsync(HttpMethod.Get, "ping");
             Assert.Equal("ok", ping.GetProperty("status").GetString());
             Assert.False(((MainWindow)Field(app, "_mainWindow")!).IsVisible);
             var tray = Assert.Single(TrayIcon.GetIcons(app)!);

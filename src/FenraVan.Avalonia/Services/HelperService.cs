@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
 using FenraVan.Shared;
+using Microsoft.Win32;
 
 namespace FenraVan.Avalonia.Services;
 
@@ -216,7 +217,7 @@ public class HelperService : IDisposable
         {
             Directory.CreateDirectory(Path.GetDirectoryName(AddinPath)!);
             WriteAddinFile(AddinPath);
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AddinRegistryKey);
+            using var key = Registry.CurrentUser.CreateSubKey(AddinRegistryKey);
             key.SetValue("Path", AddinPath);
             key.SetValue("AutoLoad", 1);
             return;
@@ -243,7 +244,7 @@ public class HelperService : IDisposable
         if (OperatingSystem.IsWindows())
         {
             File.Delete(AddinPath);
-            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(AddinRegistryKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree(AddinRegistryKey, false);
             return;
         }
 

@@ -4,11 +4,14 @@
  * most one About window open, and it shuts down the desktop app on Quit. Handlers are attached
  * whenever the DataContext becomes a MainWindowViewModel.
  */
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using FenraVan.Avalonia.ViewModels;
 using System;
 using System.ComponentModel;
+using System.Threading.Tasks;
 
 namespace FenraVan.Avalonia.Views;
 
@@ -75,7 +78,7 @@ public partial class MainWindow : Window
         await vm.ToggleAddinAsync();
     }
 
-    private async System.Threading.Tasks.Task<bool> ShowInstallConfirmationAsync()
+    private async Task<bool> ShowInstallConfirmationAsync()
     {
         var confirmWindow = new InstallConfirmWindow();
         return await confirmWindow.ShowDialog<bool>(this);
@@ -103,8 +106,7 @@ public partial class MainWindow : Window
     {
         // Shutdown runs only under the classic desktop lifetime; under any other lifetime, Quit
         // does nothing.
-        if (global::Avalonia.Application.Current?.ApplicationLifetime
-            is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.Shutdown();
         }
