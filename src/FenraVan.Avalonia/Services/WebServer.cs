@@ -266,7 +266,7 @@ public class WebServer : IDisposable
     }
 
     /// <summary>
-    /// Convert an image file to Base64 for transmission to VBA
+    /// Convert an image file to Base64 for transmission to the iPads
     /// </summary>
     public string? ImageFileToBase64(string? path)
     {
